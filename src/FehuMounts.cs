@@ -60,6 +60,35 @@ internal static class DeerSimulationOwnerPatch
     }
 }
 
+[HarmonyPatch(typeof(ZNetScene), "Awake")]
+internal static class DeerPrefabPatch
+{
+    /// <summary>
+    /// Once the world's prefabs are loaded, the Deer prefab gets the Tameable and the mod's
+    /// components, so every deer spawned from it carries them.
+    /// </summary>
+    private static void Postfix(ZNetScene __instance)
+    {
+        Plugin.PatchDeerPrefab(__instance);
+    }
+}
+
+[HarmonyPatch(typeof(Character), "Awake")]
+internal static class DeerInstancePatch
+{
+    /// <summary>
+    /// Each deer instance is patched again as it spawns, so it carries the components and a fresh
+    /// food list even when it came from a prefab that was not patched.
+    /// </summary>
+    private static void Postfix(Character __instance)
+    {
+        if (Plugin.IsDeer(__instance))
+        {
+            Plugin.EnsureDeerTameable(__instance.gameObject, true);
+        }
+    }
+}
+
 [BepInPlugin(ModGuid, ModName, ModVersion)]
 [BepInIncompatibility("modder-a.tameabledeer")]
 [BepInIncompatibility("modder-b.valheim.rideabletames")]

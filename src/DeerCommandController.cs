@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace FehuMounts;
+
+internal sealed class DeerCommandController : MonoBehaviour
+{
+}
