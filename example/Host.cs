@@ -99,6 +99,8 @@ public sealed class Host
                     var each = Deer[index];
                     Print(each == null ? $"Deer {index + 1} gone" : $"Deer {index + 1} at {each.transform.position}, level {each.GetLevel()}, {(each.IsTamed() ? "tamed" : "wild")}, scale {each.transform.localScale.x:0.00}");
                 }
+                foreach (var drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                    Print($"{drop.m_itemData.m_stack} {Utils.GetPrefabName(drop.gameObject)} at {drop.transform.position}");
                 break;
             default:
                 Print("Commands: spawn STARS X Z, drop ITEM X Z [COUNT], goto X Z, look N, press KEY, hold KEY, release KEY, type TEXT, hit ITEM N, wait SECONDS, where");
