@@ -21,6 +21,7 @@ public sealed class Host
         new ZRoutedRpc();
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
         new GameObject("ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("TextInput").AddComponent<TextInput>();
         Player = new GameObject("Player").AddComponent<Player>();
         Player.m_localPlayer = Player;
     }
@@ -80,7 +81,7 @@ public sealed class Host
                 Input.Hold(Key(words[1]), words[0] == "hold");
                 break;
             case "type":
-                TextInput.instance.Answer(string.Join(' ', words[1..]));
+                TextInput.instance!.Answer(string.Join(' ', words[1..]));
                 break;
             case "hit":
                 var victim = Find(words[2]);

@@ -89,6 +89,43 @@ internal static class DeerInstancePatch
     }
 }
 
+[HarmonyPatch(typeof(Tameable), nameof(Tameable.GetHoverText))]
+internal static class DeerHoverTextPatch
+{
+    /// <summary>
+    /// A tamed deer shows DeerLifecycle.Describe. Untamed deer keep the game's text.
+    /// </summary>
+    private static void Postfix(Tameable __instance, ref string __result)
+    {
+        Character character = __instance.GetComponent<Character>();
+        ZNetView view = __instance.GetComponent<ZNetView>();
+        if (Plugin.IsDeer(character) && Plugin.IsFehuTamed(view, __instance))
+        {
+            __result = DeerLifecycle.Describe(character, view);
+        }
+    }
+}
+
+[HarmonyPatch(typeof(Tameable), nameof(Tameable.Interact))]
+internal static class DeerInteractPatch
+{
+    /// <summary>
+    /// On a deer with DeerLifecycle, [E] asks the server to toggle following and [Shift+E] to
+    /// mount, and the game's own Interact is skipped.
+    /// </summary>
+    private static bool Prefix(Tameable __instance, bool alt, ref bool __result)
+    {
+        if (__instance.GetComponent<DeerLifecycle>() == null)
+        {
+            return true;
+        }
+
+        DeerNetwork.Request(__instance.GetComponent<ZNetView>(), alt ? "ride" : "follow");
+        __result = true;
+        return false;
+    }
+}
+
 [BepInPlugin(ModGuid, ModName, ModVersion)]
 [BepInIncompatibility("modder-a.tameabledeer")]
 [BepInIncompatibility("modder-b.valheim.rideabletames")]

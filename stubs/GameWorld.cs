@@ -266,13 +266,15 @@ public sealed class MessageHud
 /// <summary>
 /// The text prompt; the host answers it with Answer.
 /// </summary>
-public sealed class TextInput
+public sealed class TextInput : MonoBehaviour
 {
-    public static readonly TextInput instance = new();
+    public static TextInput? instance;
     private TextReceiver? m_receiver;
     private int m_limit;
 
-    public static bool IsVisible() => instance.m_receiver != null;
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_receiver != null;
 
     public void RequestText(TextReceiver receiver, string topic, int charLimit)
     {

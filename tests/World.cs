@@ -23,4 +23,17 @@ internal static class World
         if (config != null) File.WriteAllText(ConfigFile, config);
         return new Host();
     }
+
+    /// <summary>
+    /// Spawns a deer and tames it as the plug-in does, with that owner (0: none).
+    /// </summary>
+    internal static Character Tamed(Host host, int stars, int x, int z, long owner)
+    {
+        host.Execute($"spawn {stars} {x} {z}");
+        var deer = host.Deer[^1];
+        Plugin.CompleteTaming(deer.gameObject, owner, owner == host.Player.GetPlayerID() ? host.Player.GetPlayerName() : "");
+        return deer;
+    }
+
+    internal static ZDO Zdo(Character deer) => deer.GetComponent<ZNetView>().GetZDO();
 }
