@@ -141,9 +141,12 @@ internal sealed class DeerLifecycle : MonoBehaviour
                 // Sprinting needs a run request, stamina left and real movement input.
                 var sprinting = _running && _stamina > 0f
                     && _rideDirection.sqrMagnitude > .01f;
-                _deer.m_speed = DeerSettings.WalkSpeed.Value;
-                _deer.m_walkSpeed = DeerSettings.WalkSpeed.Value;
-                _deer.m_runSpeed = DeerSettings.RunSpeed.Value;
+                // The star and loyalty bonuses apply to the riding speeds.
+                var bonus = DeerRules.SpeedMultiplier(_deer.GetLevel() - 1)
+                    * LoyaltyBonus(_deer);
+                _deer.m_speed = DeerSettings.WalkSpeed.Value * bonus;
+                _deer.m_walkSpeed = DeerSettings.WalkSpeed.Value * bonus;
+                _deer.m_runSpeed = DeerSettings.RunSpeed.Value * bonus;
                 if (_rideDirection.sqrMagnitude > .01f)
                     _ai.MoveTowards(_rideDirection, sprinting);
                 else _ai.StopMoving();

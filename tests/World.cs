@@ -25,13 +25,15 @@ internal static class World
     }
 
     /// <summary>
-    /// Spawns a deer and tames it as the plug-in does, with that owner (0: none).
+    /// Spawns a deer and tames it as the plug-in does, with that owner (0: none), then runs its
+    /// first frame.
     /// </summary>
     internal static Character Tamed(Host host, int stars, int x, int z, long owner)
     {
         host.Execute($"spawn {stars} {x} {z}");
         var deer = host.Deer[^1];
         Plugin.CompleteTaming(deer.gameObject, owner, owner == host.Player.GetPlayerID() ? host.Player.GetPlayerName() : "");
+        Engine.Frame();
         return deer;
     }
 
