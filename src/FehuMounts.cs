@@ -13,8 +13,8 @@ internal static class FawnProtectionPatch
 {
     /// <summary>
     /// Harmony skips the original RPC_Damage when this prefix returns false. Damage to a fawn is
-    /// dropped unless a Player hits it holding KnifeButcher. A null hit, a non-player attacker or
-    /// an empty hand all block the damage.
+    /// dropped when a Player hits it holding KnifeButcher. A null hit, a non-player attacker or
+    /// an empty hand all let the damage through.
     /// </summary>
     private static bool Prefix(Character __instance, HitData hit)
     {
@@ -26,7 +26,7 @@ internal static class FawnProtectionPatch
         Player? attacker = hit?.GetAttacker() as Player;
         ItemDrop.ItemData? weapon = attacker?.GetCurrentWeapon();
         // Exact, case-sensitive match on the weapon's drop prefab name. Any other weapon, or one
-        // without a drop prefab, leaves the fawn unharmed.
+        // without a drop prefab, lets the damage through.
         return weapon?.m_dropPrefab == null || !weapon.m_dropPrefab.name.Equals("KnifeButcher", StringComparison.Ordinal);
     }
 }
