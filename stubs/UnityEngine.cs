@@ -22,7 +22,6 @@ public class Object
     // As in the engine, a destroyed object compares equal to null.
     public static bool operator ==(Object? a, Object? b) => ReferenceEquals(Live(a), Live(b));
     public static bool operator !=(Object? a, Object? b) => !(a == b);
-    public static implicit operator bool(Object? value) => Live(value) is not null;
     public override bool Equals(object? other) => ReferenceEquals(this, other);
     public override int GetHashCode() => base.GetHashCode();
     private static Object? Live(Object? value) => value is null || value.m_destroyed ? null : value;
@@ -284,9 +283,7 @@ public struct Vector3
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public override string ToString() => FormattableString.Invariant($"({x:0.0}, {y:0.0}, {z:0.0})");
 }

@@ -12,10 +12,11 @@ public class NetworkTests
         var host = World.Start();
         host.Execute("spawn 0 0 3");
         var view = host.Deer[0].GetComponent<ZNetView>();
+        host.Execute("wait 0.1");
         ZPackage published = null;
         ZRoutedRpc.instance.Register<ZPackage>("FehuMounts.SettingsV110", (sender, packet) => published = packet);
         Plugin.MateRange.Value = 12f;
-        DeerSettings.Publish();
+        host.Execute("wait 3");
         Plugin.MateRange.Value = 8f;
 
         // This peer becomes a client of a server that runs in the same process.
