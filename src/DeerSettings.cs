@@ -69,7 +69,7 @@ internal static class DeerSettings
 
     /// <summary>
     /// This array's order is the wire format. Publish and Receive both walk it, so adding or
-    /// reordering entries needs the version string changed on both sides.
+    /// reordering entries needs a new ModVersion.
     /// </summary>
     private static ConfigEntryBase[] Shared => new ConfigEntryBase[]
     {
@@ -89,8 +89,8 @@ internal static class DeerSettings
     internal static void Publish()
     {
         var packet = new ZPackage();
-        // Must equal the string checked in Receive, or clients drop every settings packet.
-        packet.Write("420.100.3");
+        // Receive checks this version, so clients of another build drop every settings packet.
+        packet.Write(Plugin.ModVersion);
         foreach (var entry in Shared)
             packet.Write(Convert.ToString(entry.BoxedValue,
                 CultureInfo.InvariantCulture));
@@ -108,7 +108,7 @@ internal static class DeerSettings
             return;
         try
         {
-            if (packet.ReadString() != "420.100.3")
+            if (packet.ReadString() != Plugin.ModVersion)
             {
                 ClientReady = false;
                 Plugin.Log.LogWarning("[FehuMounts] Server/client version mismatch. Install the same FehuMounts build.");
